@@ -153,7 +153,7 @@ namespace AwakeningLauncher
                 bool updatePending = false;
                 if (!gameMissing)
                 {
-                    try { updatePending = await IsUpdatePendingAsync(); }
+                    try { updatePending = await IsGameUpdateAvailable(); }
                     catch (Exception ex) { Log("IsUpdatePending EX: " + ex.Message); }
                 }
                 Log($"InstallFlow: dxMissing={dxMissing} vcMissing={vcMissing} gameMissing={gameMissing} updatePending={updatePending}");
@@ -638,6 +638,69 @@ namespace AwakeningLauncher
         private void Changelog_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             OpenCarImage(ChangelogImg.Source);
+        }
+
+        // ---------------- Lightbox: una imagen, o un video de la galeria -------------------
+        private void OpenCarImage(ImageSource? src)
+        {
+            LbVideo.Stop();
+            LbVideo.Source = null;
+            LbVideo.Visibility = Visibility.Collapsed;
+            LbPlayPauseBtn.Visibility = Visibility.Collapsed;
+            LbStatus.Visibility = Visibility.Collapsed;
+            LbImage.Source = src;
+            LbImage.Visibility = Visibility.Visible;
+            Lightbox.Visibility = Visibility.Visible;
+        }
+
+        private Button MakeVideoCard(int i, string url)
+        {
+            var card = new Button { Content = Loc("video") + " " + (i + 1) };
+            card.Click += (s, e) =>
+            {
+                LbImage.Visibility = Visibility.Collapsed;
+                LbStatus.Text = Loc("loading");
+                LbStatus.Visibility = Visibility.Visible;
+                LbPlayPauseBtn.Visibility = Visibility.Visible;
+                LbVideo.Visibility = Visibility.Visible;
+                LbVideo.Source = new Uri(url, UriKind.Absolute);
+                LbVideo.Play();
+                SetLbPlaying(true);
+                Lightbox.Visibility = Visibility.Visible;
+            };
+            return card;
+        }
+
+        private void SetLbPlaying(bool playing)
+        {
+            _lbPlaying = playing;
+            LbPlayPauseBtn.Content = (_lbPlaying ? "⏸ " : "▶ ") + (_lbPlaying ? Loc("pause") : Loc("resume"));
+        }
+
+        private void LbVideo_MediaOpened(object sender, RoutedEventArgs e)
+        {
+            LbStatus.Visibility = Visibility.Collapsed;
+        }
+
+        private void LbVideo_MediaFailed(object sender, ExceptionRoutedEventArgs e)
+        {
+            Log("LbVideo_MediaFailed: " + (e.ErrorException?.Message ?? "?"));
+            LbStatus.Text = Loc("video_error");
+            LbStatus.Visibility = Visibility.Visible;
+        }
+
+        private void LbPlayPauseBtn_Click(object sender, RoutedEventArgs e)
+        {
+            if (_lbPlaying) LbVideo.Pause();
+            else LbVideo.Play();
+            SetLbPlaying(!_lbPlaying);
+        }
+
+        private void LbCloseBtn_Click(object sender, RoutedEventArgs e)
+        {
+            LbVideo.Stop();
+            SetLbPlaying(false);
+            Lightbox.Visibility = Visibility.Collapsed;
         }
 
     }

@@ -226,4 +226,35 @@ public partial class MainWindow : Window
         VSyncBtn.Content = "↻  VSync: " + Loc(optVSync ? "on" : "off");
         LangBtn.Content = LangButtonContent();
     }
+
+    private string LangButtonContent()
+        => Loc("language") + ": " + Array.Find(LANGS, l => l.code == optLang).name;
+
+    // Textos de la pagina de economia: su texto en la vista es la clave en espanol de ECON.
+    private void ApplyEconomyLanguage()
+    {
+        if (!_ecoTextsCollected)
+        {
+            CollectEcoTexts(EconomyPanel);
+            _ecoTextsCollected = true;
+        }
+        // "es" muestra el original; un idioma sin tabla usa la inglesa.
+        var table = optLang == "es" ? null : ECON.TryGetValue(optLang, out var t) ? t : ECON["en"];
+        foreach (var tb in _ecoTexts)
+        {
+            var key = (string)tb.Tag;
+            tb.Text = table != null && table.TryGetValue(key, out var v) ? v : key;
+        }
+    }
+
+    private void CollectEcoTexts(object node)
+    {
+        if (node is TextBlock tb && ECON["en"].ContainsKey(tb.Text))
+        {
+            tb.Tag = tb.Text;
+            _ecoTexts.Add(tb);
+        }
+        if (node is DependencyObject d)
+            foreach (var child in LogicalTreeHelper.GetChildren(d)) CollectEcoTexts(child);
+    }
 }

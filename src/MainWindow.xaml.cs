@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         "https://download.microsoft.com/download/1/7/1/1718CCC4-6315-4D8E-9543-8E28A4E18C4C/dxwebsetup.exe";
     private const string VCREDIST_X86_URL = "https://aka.ms/vs/17/release/vc_redist.x86.exe";
 
-    private LauncherStatus _status;
+    private LauncherStatus _status = LauncherStatus.checking;
     internal LauncherStatus Status
     {
         get => _status;

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace AwakeningLauncher;
+
+public partial class App : Application
+{
+}
