@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Net.Http.Json;
@@ -229,6 +231,116 @@ public partial class MainWindow : Window
 
     private string LangButtonContent()
         => Loc("language") + ": " + Array.Find(LANGS, l => l.code == optLang).name;
+
+    // ---- Options: botones de render, pantalla y mantenimiento ----
+    private async void Wrapper_Click(object sender, RoutedEventArgs e)
+    {
+        optWrapper = sender == WrapperOpenglBtn ? "opengl" : sender == WrapperNativeBtn ? "none" : "dx11";
+        await SaveAndApplyOptions();
+    }
+
+    private async void WindowModeBtn_Click(object sender, RoutedEventArgs e)
+    {
+        optWindowed = !optWindowed;
+        // dx11 fuerza windowed=0 en options.cfg; solo el ddraw.ini de OpenGL lleva la ventana.
+        if (optWindowed && optWrapper == "dx11") SwitchToOpenGL();
+        await SaveAndApplyOptions();
+    }
+
+    private async void StretchBtn_Click(object sender, RoutedEventArgs e)
+    {
+        optStretch = !optStretch;
+        // Estirar es maintas, que solo existe en el ddraw.ini de OpenGL.
+        if (optStretch && optWrapper != "opengl") SwitchToOpenGL();
+        await SaveAndApplyOptions();
+    }
+
+    private async void VSyncBtn_Click(object sender, RoutedEventArgs e)
+    {
+        optVSync = !optVSync;
+        await SaveAndApplyOptions();
+    }
+
+    private void SwitchToOpenGL()
+    {
+        optWrapper = "opengl";
+        MessageBox.Show(this, Loc("wrapper_needs_opengl"), "Awakening Launcher", MessageBoxButton.OK, MessageBoxImage.Information);
+    }
+
+    private async Task SaveAndApplyOptions()
+    {
+        SaveSettings();
+        RefreshOptionButtons();
+        await ApplyWrapperSelection();
+    }
+
+    private void LangBtn_Click(object sender, RoutedEventArgs e)
+    {
+        var list = new StackPanel { Background = Brushes.Black };
+        var popup = new Popup { PlacementTarget = LangBtn, Placement = PlacementMode.Bottom, StaysOpen = false, Child = list };
+        _langRows.Clear();
+        foreach (var (code, name) in LANGS)
+        {
+            var row = new Border
+            {
+                Padding = new Thickness(12, 6, 12, 6),
+                Cursor = Cursors.Hand,
+                Background = Brushes.Transparent,
+                Child = new TextBlock { Text = name, Foreground = Brushes.White }
+            };
+            row.MouseLeftButtonUp += (s, ev) =>
+            {
+                popup.IsOpen = false;
+                optLang = code;
+                SaveSettings();
+                ApplyLanguage();
+                RefreshOptionButtons();
+            };
+            _langRows[code] = row;
+            list.Children.Add(row);
+        }
+        _langRows[optLang].Background = Brushes.DarkGoldenrod;
+        popup.IsOpen = true;
+    }
+
+    // Reparar y buscar actualizaciones solo con el estado listo o fallido, como Jugar.
+    private bool CanStartMaintenance => Status == LauncherStatus.ready || Status == LauncherStatus.failed;
+
+    private void RepairBtn_Click(object sender, RoutedEventArgs e)
+    {
+        if (!CanStartMaintenance) return;
+        if (MessageBox.Show(this, Loc("repair_confirm"), "Awakening Launcher", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            return;
+        try
+        {
+            // Sin Build ni Version.txt, CheckForUpdates lo toma como primera instalacion (zip completo).
+            if (Directory.Exists(buildDir)) Directory.Delete(buildDir, true);
+            if (File.Exists(versionFile)) File.Delete(versionFile);
+        }
+        catch (Exception ex) { Log("Repair EX: " + ex.Message); }
+        CheckForUpdates();
+    }
+
+    private async void CheckUpdatesBtn_Click(object sender, RoutedEventArgs e)
+    {
+        if (!CanStartMaintenance) return;
+        StatusText.Text = Loc("cu_checking");
+        if (await CheckLauncherSelfUpdate()) return; // el launcher se reinicia
+        try
+        {
+            if (await IsGameUpdateAvailable())
+            {
+                StatusText.Text = Loc("cu_game_avail");
+                CheckForUpdates();
+            }
+            else StatusText.Text = Loc("cu_uptodate");
+        }
+        catch (Exception ex)
+        {
+            Log("CheckUpdates EX: " + ex.Message);
+            StatusText.Text = "Error: " + ex.Message;
+        }
+    }
 
     // Textos de la pagina de economia: su texto en la vista es la clave en espanol de ECON.
     private void ApplyEconomyLanguage()
