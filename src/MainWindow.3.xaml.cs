@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
@@ -231,6 +232,79 @@ public partial class MainWindow : Window
 
     private string LangButtonContent()
         => Loc("language") + ": " + Array.Find(LANGS, l => l.code == optLang).name;
+
+    // ---- Cabecera: enlaces, novedades y economia ----
+    private void WebsiteBtn_Click(object sender, RoutedEventArgs e) => OpenLink(WEBSITE_URL);
+
+    private void DiscordBtn_Click(object sender, RoutedEventArgs e) => OpenLink(DISCORD_URL);
+
+    private void FeaturesBtn_Click(object sender, RoutedEventArgs e) => OpenCarImage(ChangelogImg.Source);
+
+    private static void OpenLink(string url)
+    {
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        catch (Exception ex) { Log("OpenLink EX: " + ex.Message); }
+    }
+
+    private async void EconomyBtn_Click(object sender, RoutedEventArgs e)
+    {
+        if (EconomyPanel.Visibility == Visibility.Visible)
+        {
+            EconomyPanel.Visibility = Visibility.Collapsed;
+            _ecoTimer?.Stop();
+            return;
+        }
+        EconomyPanel.Visibility = Visibility.Visible;
+        if (_ecoTimer == null)
+        {
+            // 50 ms: el countdown muestra milisegundos.
+            _ecoTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+            _ecoTimer.Tick += (s, ev) => UpdateEcoCountdown();
+        }
+        _ecoTimer.Start();
+        if (!_economyLoaded)
+        {
+            _ecoTarget = DateTimeOffset.Parse(ECO_FALLBACK_OPEN);
+            await LoadEconomy();
+        }
+    }
+
+    // Si falla, queda la fecha de respaldo y la proxima apertura reintenta.
+    private async Task LoadEconomy()
+    {
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("AwakeningLauncher/1.0");
+            Log("GET " + ECONOMY_URL);
+            var data = await http.GetFromJsonAsync<EconomyData>(ECONOMY_URL);
+            _ecoTarget = DateTimeOffset.Parse(data!.donationsOpenAt);
+            EcoGaugeBar.Maximum = data.gauge.target;
+            EcoGaugeBar.Value = data.gauge.current;
+            EcoGaugeText.Text = $"{data.gauge.current} / {data.gauge.target} {data.gauge.currency}";
+            EcoTiers.ItemsSource = data.donationTiers.ConvertAll(t => new EcoTierRow
+            {
+                DonationText = t.donation + " USD",
+                CoinsBaseText = t.coinsBase.ToString(),
+                Bonus = t.bonus,
+                CoinsTotalText = t.coinsTotal.ToString(),
+                Badge = t.badge
+            });
+            _economyLoaded = true;
+        }
+        catch (Exception ex) { Log("LoadEconomy EX: " + ex.Message); }
+    }
+
+    private void UpdateEcoCountdown()
+    {
+        var left = _ecoTarget - DateTimeOffset.Now;
+        if (left < TimeSpan.Zero) left = TimeSpan.Zero;
+        EcoDays.Text = left.Days.ToString();
+        EcoHours.Text = left.Hours.ToString("00");
+        EcoMins.Text = left.Minutes.ToString("00");
+        EcoSecs.Text = left.Seconds.ToString("00");
+        EcoMs.Text = left.Milliseconds.ToString("000");
+    }
 
     // ---- Options: botones de render, pantalla y mantenimiento ----
     private async void Wrapper_Click(object sender, RoutedEventArgs e)

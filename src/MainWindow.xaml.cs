@@ -24,6 +24,7 @@ public partial class MainWindow : Window
 {
     // URL de reporte de crash hardcodeada (no editable por el player).
     private const string CRASH_URL = "https://game-portal.example/api/crash";
+    private const string ECONOMY_URL = "https://game-portal.example/api/economy";
     private const string VERSION_URL = "https://game-portal.example/updates/version";
     private const string GAME_ZIP_URL = "https://game-portal.example/updates/Build.zip";
     private const string MANIFEST_URL = "https://game-portal.example/updates/manifest.json";
