@@ -207,7 +207,7 @@ public partial class MainWindow : Window
         ChangelogImg.Source = new BitmapImage(new Uri("pack://application:,,,/images/" + chPng, UriKind.Absolute));
         OptHint.Text = Loc("opt_hint");
         BuildGallery();
-        if (LbPlayPauseBtn != null) LbPlayPauseBtn.Content = (_lbPlaying ? "⏸ " : "▶ ") + (_lbPlaying ? Loc("pause") : Loc("resume"));
+        if (LbPlayPauseBtn != null) SetLbPlaying(_lbPlaying);
         if (LbCloseBtn != null) LbCloseBtn.Content = "✕ " + Loc("close");
         ApplyEconomyLanguage();
         // Reassigning the same status runs the setter again, which re-translates the text.
