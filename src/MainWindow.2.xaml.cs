@@ -100,7 +100,7 @@ namespace AwakeningLauncher
                 catch { }
                 try { if (File.Exists(newExe)) File.Delete(newExe); } catch { }
                 Status = LauncherStatus.failed;
-                StatusText.Text = Loc("lu_downloading");
+                StatusText.Text = "Error: " + ex.Message;
                 MessageBox.Show(this,
                     "No se pudo aplicar la actualizacion del launcher.\n" +
                     "Se reintentara la proxima vez que lo abras.",
